@@ -1,0 +1,19 @@
+using System.Windows.Forms;
+
+namespace WinFormsService2
+{
+    internal static class ApplicationConfiguration
+    {
+        /// <summary>
+        ///  Initializes the application configuration settings.
+        /// </summary>
+        public static void Initialize()
+        {
+            // To customize application configuration such as set high DPI settings or default font,
+            // see https://aka.ms/applicationconfiguration.
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        }
+    }
+}

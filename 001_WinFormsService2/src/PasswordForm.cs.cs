@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace WinFormsService2
+{
+    public partial class PasswordForm : Form
+    {
+        public PasswordForm()
+        {
+            InitializeComponent();
+        }
+    }
+}
