@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Windows.Forms;
+using WorkerServiceACM_V5;
 
 namespace WinFormsService2
 {
