@@ -40,12 +40,13 @@ if [ ! -f stubs/.run/localhost.pem ]; then
 fi
 cat /etc/ssl/certs/ca-certificates.crt stubs/.run/localhost.pem > stubs/.run/bundle.pem
 
-pkill -f stubs/.run/api/AccessApi.dll && sleep 1 || true
+[ -f stubs/.run/api.pid ] && kill "$(cat stubs/.run/api.pid)" 2>/dev/null && sleep 1 || true
 dotnet build stubs/AccessApi -o stubs/.run/api -v q -nologo
 ASPNETCORE_URLS=https://localhost:5443 \
 ASPNETCORE_Kestrel__Certificates__Default__Path=$PWD/stubs/.run/localhost.pem \
 ASPNETCORE_Kestrel__Certificates__Default__KeyPath=$PWD/stubs/.run/localhost.key \
     setsid nohup dotnet stubs/.run/api/AccessApi.dll > stubs/.run/api.log 2>&1 &
+echo $! > stubs/.run/api.pid
 for _ in $(seq 60); do
     (exec 3<>/dev/tcp/127.0.0.1/5443) 2>/dev/null && exit 0
     sleep 1
