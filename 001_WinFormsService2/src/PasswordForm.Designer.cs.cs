@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace WinFormsService2
@@ -120,11 +121,14 @@ namespace WinFormsService2
 
         private void PasswordForm_Load(object sender, EventArgs e)
         {
-            // Check if the default password is already set, if not, set it.
+            // Check if a password is already set, if not, set the one that DefaultPassword gives in
+            // the appsettings.json beside the program.
             string savedPassword = SecurityHelper.GetPassword();
             if (savedPassword == null)
             {
-                SecurityHelper.SavePassword("defaultpassword"); // Set your default password here.
+                string configContent = System.IO.File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json"));
+                Dictionary<string, object> config = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(configContent);
+                if (config.ContainsKey("DefaultPassword")) SecurityHelper.SavePassword(config["DefaultPassword"].ToString());
             }
         }
     }

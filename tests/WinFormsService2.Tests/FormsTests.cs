@@ -69,13 +69,17 @@ namespace WinFormsService2.Tests
         }
 
         [Fact]
-        public void LoginSavesTheDefaultPasswordOnFirstLoadAndAcceptsIt()
+        public void LoginSavesTheDefaultPasswordOfTheSettingsOnFirstLoadAndAcceptsIt()
         {
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "password.dat"));
+            File.WriteAllText(Settings, "{\"DefaultPassword\":\"chosen at install\"}");
             using (var login = new PasswordForm())
             {
                 login.Show();
-                Find<TextBox>(login, "txtPassword").Text = "defaultpassword";
+                TextBox password = Find<TextBox>(login, "txtPassword");
+                password.Text = "defaultpassword";
+                Assert.Equal(new[] { "Invalid Password" }, Answering(Find<Button>(login, "btnSubmit").PerformClick));
+                password.Text = "chosen at install";
                 Assert.Empty(Answering(Find<Button>(login, "btnSubmit").PerformClick));
                 Assert.Equal(DialogResult.OK, login.DialogResult);
             }
