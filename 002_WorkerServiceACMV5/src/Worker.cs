@@ -651,6 +651,7 @@ namespace WorkerServiceACM_V5
 
                                     // Verificamos si el campo 'card' está presente y no es null
                                     if (element.TryGetProperty("card", out var card) 
+                                        && card.ValueKind != System.Text.Json.JsonValueKind.Null
                                         && card.TryGetProperty("cardId", out var cardIdProp) 
                                         && cardIdProp.ValueKind != System.Text.Json.JsonValueKind.Null)
                                     {
@@ -814,6 +815,7 @@ namespace WorkerServiceACM_V5
 
                                     // Verificamos si el campo 'card' está presente y no es null
                                     if (element.TryGetProperty("card", out var card) 
+                                        && card.ValueKind != System.Text.Json.JsonValueKind.Null
                                         && card.TryGetProperty("cardId", out var cardIdProp) 
                                         && cardIdProp.ValueKind != System.Text.Json.JsonValueKind.Null)
                                     {
