@@ -168,6 +168,12 @@ namespace WorkerServiceACM_V5
                         // OperationCanceledException from the timer wait.
                         LogError("Timed Hosted Service is stopping.");
                     }
+                    catch (Exception ex)
+                    {
+                        // A failed sign-in ends this timer loop, not the service: the outer loop
+                        // reads the settings again and the next tick signs in anew.
+                        LogError("Error getting the token: " + ex.Message);
+                    }
 
                     await Task.Delay(1000, stoppingToken);
 

@@ -86,11 +86,40 @@ namespace WorkerServiceACM_V5.Tests
         }
 
         [Fact]
-        public async Task AuthServiceRefusesAWrongPassword()
+        public async Task AuthServiceRefusesAWrongPasswordAndTheServiceSignsInAgainOnALaterTick()
         {
             var exception = await Assert.ThrowsAsync<HttpRequestException>(
                 () => new AuthService("localhost:5443", "admin@example.com", "wrong").GetTokenAsync());
             Assert.Equal(System.Net.HttpStatusCode.Unauthorized, exception.StatusCode);
+
+            // The service outlives a refused sign-in: once the right password is back in the
+            // settings, a later tick signs in and replaces GROUPS.
+            string settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+            string log = Path.Combine(AppContext.BaseDirectory, "LogService.txt");
+            string shipped = File.ReadAllText(settings);
+            long logged = File.Exists(log) ? new FileInfo(log).Length : 0;
+            WorkerRun.Execute("INSERT INTO GROUPS VALUES (99, 'Old')");
+            File.WriteAllText(settings, shipped.Replace("YXBpcGFzc3dvcmQ=", Convert.ToBase64String("wrong"u8.ToArray())));
+            using IHost host = Program.CreateHost(Array.Empty<string>());
+            try
+            {
+                await host.StartAsync();
+                for (int wait = 0; wait < 60 && !File.ReadAllText(log).Substring((int)logged).Contains("Error getting the token"); wait++)
+                {
+                    await Task.Delay(100);
+                }
+                File.WriteAllText(settings, shipped);
+                for (int wait = 0; wait < 60 && WorkerRun.Rows("SELECT GroupID FROM GROUPS").Contains("99"); wait++)
+                {
+                    await Task.Delay(500);
+                }
+                Assert.DoesNotContain("99", WorkerRun.Rows("SELECT GroupID FROM GROUPS"));
+            }
+            finally
+            {
+                File.WriteAllText(settings, shipped);
+                await host.StopAsync();
+            }
         }
     }
 }
