@@ -17,11 +17,17 @@ namespace WorkerServiceACM_V5.Tests
             Execute("TRUNCATE TABLE IDENTITIES, GRUPOSUSERS, CREDENTIALS, GROUPS, USERS; INSERT INTO GROUPS VALUES (99, 'Old')");
             using IHost host = Program.CreateHost(Array.Empty<string>());
             await host.StartAsync();
-            for (int wait = 0; wait < 60 && !Landed(); wait++)
-            {
-                await Task.Delay(500);
-            }
+            await Until(Landed, 500);
             await host.StopAsync();
+        }
+
+        /// <summary>Checks done every pause milliseconds until it holds, 60 times at most.</summary>
+        public static async Task Until(Func<bool> done, int pause)
+        {
+            for (int wait = 0; wait < 60 && !done(); wait++)
+            {
+                await Task.Delay(pause);
+            }
         }
 
         private static bool Landed() =>
@@ -97,22 +103,16 @@ namespace WorkerServiceACM_V5.Tests
             string settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
             string log = Path.Combine(AppContext.BaseDirectory, "LogService.txt");
             string shipped = File.ReadAllText(settings);
-            long logged = File.Exists(log) ? new FileInfo(log).Length : 0;
+            int logged = File.ReadAllText(log).Length;
             WorkerRun.Execute("INSERT INTO GROUPS VALUES (99, 'Old')");
             File.WriteAllText(settings, shipped.Replace("YXBpcGFzc3dvcmQ=", Convert.ToBase64String("wrong"u8.ToArray())));
             using IHost host = Program.CreateHost(Array.Empty<string>());
             try
             {
                 await host.StartAsync();
-                for (int wait = 0; wait < 60 && !File.ReadAllText(log).Substring((int)logged).Contains("Error getting the token"); wait++)
-                {
-                    await Task.Delay(100);
-                }
+                await WorkerRun.Until(() => File.ReadAllText(log).Substring(logged).Contains("Error getting the token"), 100);
                 File.WriteAllText(settings, shipped);
-                for (int wait = 0; wait < 60 && WorkerRun.Rows("SELECT GroupID FROM GROUPS").Contains("99"); wait++)
-                {
-                    await Task.Delay(500);
-                }
+                await WorkerRun.Until(() => !WorkerRun.Rows("SELECT GroupID FROM GROUPS").Contains("99"), 500);
                 Assert.DoesNotContain("99", WorkerRun.Rows("SELECT GroupID FROM GROUPS"));
             }
             finally
