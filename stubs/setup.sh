@@ -7,7 +7,7 @@
 #   localhost certificate. Processes that call it set SSL_CERT_FILE=stubs/.run/bundle.pem.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-settings=002_WorkerServiceACMV5/src/appsettings.json
+settings=WorkerServiceACM_V5/appsettings.json
 setting() { sed -n "s/.*\"$1\": *\"\([^\"]*\)\".*/\1/p" $settings; }
 db=$(setting Sql_Database)
 user=$(setting Sql_Usr)
@@ -24,7 +24,7 @@ SQL
 export PGPASSWORD=$password
 psql -q -v ON_ERROR_STOP=1 -h localhost -U "$user" -d "$db" <<'SQL'
 CREATE DOMAIN DATETIME AS TIMESTAMP;
-\i 002_WorkerServiceACMV5/src/schema.sql
+\i WorkerServiceACM_V5/schema.sql
 CREATE TABLE USERS (ID INT PRIMARY KEY, FirstName VARCHAR(255), LastName VARCHAR(255), Active INT);
 CREATE PROCEDURE SYNCUSERS() LANGUAGE SQL AS $$
     INSERT INTO USERS SELECT DISTINCT ON (ID) ID, FirstName, LastName, 1 FROM IDENTITIES
