@@ -156,7 +156,7 @@ namespace WorkerServiceACM_V5
                             // run concurrently against separate tables and finish in no fixed
                             // order relative to each other or the next tick.
                             DoWork(nodeCount, token);
-                            DoWork_Groups_Alta2(token);
+                            DoWork_Credentials(token);
                             FetchGroups(token);
 
 
@@ -449,8 +449,8 @@ namespace WorkerServiceACM_V5
 
                         // Users and memberships are written as two separate transactions. A
                         // failure in one does not undo the other.
-                        BulkInsertData2(dataTableUsers);
-                        BulkInsertData4(dataTableUserGroup);
+                        BulkInsertData_Identities(dataTableUsers);
+                        BulkInsertData_GruposUsers(dataTableUserGroup);
                         // SyncUsers must come after both bulk inserts. Each insert commits
                         // separately, so if one of them fails, the procedure runs against the old
                         // contents of that table.
@@ -478,7 +478,7 @@ namespace WorkerServiceACM_V5
 
 
         /// <summary>
-        /// Same shape as DoWork_Groups_Alta2, but every column is kept as text and the request uses
+        /// Same shape as DoWork_Credentials, but every column is kept as text and the request uses
         /// its own fixed URL and token.
         /// </summary>
         private void DoWork_Groups_Alta()
@@ -568,7 +568,7 @@ namespace WorkerServiceACM_V5
 
                         if (selectedData.Rows.Count > 0)
                         {
-                            BulkInsertData3(selectedData);
+                            BulkInsertData_Credentials(selectedData);
                         }
 
 
@@ -596,7 +596,7 @@ namespace WorkerServiceACM_V5
         /// Downloads the organisation's credentials and replaces CREDENTIALS with those of type 2
         /// that have a numeric card id.
         /// </summary>
-        private void DoWork_Groups_Alta2(string tokenext)
+        private void DoWork_Credentials(string tokenext)
         {
             Task.Run(() =>
             {
@@ -688,7 +688,7 @@ namespace WorkerServiceACM_V5
                     // keeps its previous contents instead of being emptied.
                     if (selectedData.Rows.Count > 0)
                     {
-                        BulkInsertData3(selectedData);
+                        BulkInsertData_Credentials(selectedData);
                     }
 
                     LogError("Work Credentials process executed successfully on: " + DateTime.Now.ToString());
@@ -760,7 +760,7 @@ namespace WorkerServiceACM_V5
         }
 
         /// <summary>
-        /// Same filtering as DoWork_Groups_Alta2, applied to the response of its own fixed URL and
+        /// Same filtering as DoWork_Credentials, applied to the response of its own fixed URL and
         /// token.
         /// </summary>
         private void DoWork_Groups_Alta3()
@@ -852,7 +852,7 @@ namespace WorkerServiceACM_V5
 
                     if (selectedData.Rows.Count > 0)
                     {
-                        BulkInsertData3(selectedData);
+                        BulkInsertData_Credentials(selectedData);
                     }
 
                     LogError("Proceso Work Credentials ejecutado correctamente en: " + DateTime.Now.ToString());
@@ -1014,7 +1014,7 @@ namespace WorkerServiceACM_V5
                             }
                         }
 
-                        BulkInsertData3(dataTable);
+                        BulkInsertData_Credentials(dataTable);
 
                         Thread.Sleep(60 * 1000);
                     }
@@ -1060,7 +1060,7 @@ namespace WorkerServiceACM_V5
             // Si no se encuentra un segundo 'cn', devolvemos un string vacío
             return string.Empty;
         }
-        private void BulkInsertData2(DataTable dataTable)
+        private void BulkInsertData_Identities(DataTable dataTable)
         {
             string connectionString = stringCon;
 
@@ -1078,11 +1078,11 @@ namespace WorkerServiceACM_V5
 
                         // The truncate runs inside the transaction. A failed bulk copy rolls back
                         // to the previous rows instead of leaving the table empty.
-                        SqlCommand cmd3 = new SqlCommand("TRUNCATE TABLE IDENTITIES", conn, transaction);
+                        SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE IDENTITIES", conn, transaction);
                         SqlCommand GroupCommand = conn.CreateCommand();
                         GroupCommand.Transaction = transaction;
 
-                        cmd3.ExecuteNonQuery();
+                        truncateCommand.ExecuteNonQuery();
 
                         // With default options, SqlBulkCopy maps DataTable columns to table
                         // columns by position. The column order built by the caller must therefore
@@ -1116,7 +1116,7 @@ namespace WorkerServiceACM_V5
         }
 
 
-        private void BulkInsertData3(DataTable dataTable)
+        private void BulkInsertData_Credentials(DataTable dataTable)
         {
             string connectionString = stringCon;
 
@@ -1130,14 +1130,14 @@ namespace WorkerServiceACM_V5
                     try
                     {
 
-                    SqlCommand cmd3 = new SqlCommand("TRUNCATE TABLE CREDENTIALS", conn, transaction);
+                    SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE CREDENTIALS", conn, transaction);
                     SqlCommand GroupCommand = conn.CreateCommand();
                     GroupCommand.Transaction = transaction;
                     // As with IDENTITIES, the truncate and the bulk copy share one transaction, so
                     // CREDENTIALS is either fully replaced or left unchanged. Columns are mapped
                     // by position, so every caller's DataTable must list its columns in the
                     // table's order.
-                    cmd3.ExecuteNonQuery();
+                    truncateCommand.ExecuteNonQuery();
 
                         using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, transaction))
                         {
@@ -1174,7 +1174,7 @@ namespace WorkerServiceACM_V5
                 LogError($"[StackTrace] {ex.StackTrace}");
             }
         }
-        private void BulkInsertData4(DataTable dataTable)
+        private void BulkInsertData_GruposUsers(DataTable dataTable)
         {
             string connectionString = stringCon;
 
@@ -1188,12 +1188,12 @@ namespace WorkerServiceACM_V5
                     try
                     {
 
-                        SqlCommand cmd3 = new SqlCommand("TRUNCATE TABLE GRUPOSUSERS", conn, transaction);
+                        SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE GRUPOSUSERS", conn, transaction);
                         SqlCommand GroupCommand = conn.CreateCommand();
                         GroupCommand.Transaction = transaction;
                         // GRUPOSUSERS is emptied and refilled in one transaction. The caller's
                         // UserID, GroupID, GroupName order must match the table's columns.
-                        cmd3.ExecuteNonQuery();
+                        truncateCommand.ExecuteNonQuery();
 
                         using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, transaction))
                         {
@@ -1245,12 +1245,12 @@ namespace WorkerServiceACM_V5
                     try
                     {
 
-                    SqlCommand cmd3 = new SqlCommand("TRUNCATE TABLE GROUPS", conn, transaction);
+                    SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE GROUPS", conn, transaction);
                     SqlCommand GroupCommand = conn.CreateCommand();
                     GroupCommand.Transaction = transaction;
                     // GROUPS is emptied and refilled in one transaction. GroupID then GroupName
                     // must match the table's column order.
-                    cmd3.ExecuteNonQuery();
+                    truncateCommand.ExecuteNonQuery();
 
                         using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, transaction))
                         {
@@ -1293,11 +1293,11 @@ namespace WorkerServiceACM_V5
                     try
                     {
 
-                    SqlCommand cmd3 = new SqlCommand("TRUNCATE TABLE Identities_Groups", conn, transaction);
+                    SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE Identities_Groups", conn, transaction);
                     SqlCommand GroupCommand = conn.CreateCommand();
                     GroupCommand.Transaction = transaction;
                     // Same replace-in-one-transaction pattern, for Identities_Groups.
-                    cmd3.ExecuteNonQuery();
+                    truncateCommand.ExecuteNonQuery();
 
                         using (SqlBulkCopy bulkCopy = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, transaction))
                         {
