@@ -325,7 +325,7 @@ namespace WorkerServiceACM_V5
         /// Downloads the organisation's users and their group memberships, capped at nodeCount
         /// users. It then replaces IDENTITIES and GRUPOSUSERS and runs SYNCUSERS.
         /// </summary>
-        private void DoWork(int nodeCount, string tokenext)
+        private void DoWork(int nodeCount, string token)
         {
             Task.Run(() =>
             {
@@ -336,7 +336,6 @@ namespace WorkerServiceACM_V5
                     {
                         var httpClientHandler = new HttpClientHandler();
 
-                        string token = tokenext;
                         string url = $"https://{host}/orgs/{Org_Num}/users";
 
                         // DataTable para los datos de usuarios
@@ -596,7 +595,7 @@ namespace WorkerServiceACM_V5
         /// Downloads the organisation's credentials and replaces CREDENTIALS with those of type 2
         /// that have a numeric card id.
         /// </summary>
-        private void DoWork_Credentials(string tokenext)
+        private void DoWork_Credentials(string token)
         {
             Task.Run(() =>
             {
@@ -604,7 +603,6 @@ namespace WorkerServiceACM_V5
                 {
                     var httpClientHandler = new HttpClientHandler();
 
-                    string token = tokenext;
                     string url = $"https://{host}/orgs/{Org_Num}/credentials";
 
                     DataTable selectedData = new DataTable();
@@ -647,12 +645,11 @@ namespace WorkerServiceACM_V5
                                 && cid.ValueKind != System.Text.Json.JsonValueKind.Null)
                             {
                                 // Convertimos el valor a int
-                                int credentialTypeIdInt = cid.GetInt32();
+                                int credentialTypeId = cid.GetInt32();
 
                                 // Solo agregamos datos si el valor es 2
-                                if (credentialTypeIdInt == 2)
+                                if (credentialTypeId == 2)
                                 {
-                                    int credentialTypeId = credentialTypeIdInt;
                                     int userId = element.GetProperty("user").GetProperty("id").GetInt32();
 
                                     // Verificamos si el campo 'card' está presente y no es null
@@ -709,7 +706,7 @@ namespace WorkerServiceACM_V5
         /// <summary>
         /// Downloads all groups and replaces GROUPS. No licence cap applies here.
         /// </summary>
-        private void FetchGroups(string tokenext)
+        private void FetchGroups(string token)
         {
             Task.Run(() =>
             {
@@ -717,7 +714,6 @@ namespace WorkerServiceACM_V5
                 {
                     var httpClientHandler = new HttpClientHandler();
 
-                    string token = tokenext;
                     string url = $"https://{host}/orgs/{Org_Num}/groups";
 
                     DataTable groupsTable = new DataTable();
@@ -811,12 +807,11 @@ namespace WorkerServiceACM_V5
                                 && cid.ValueKind != System.Text.Json.JsonValueKind.Null)
                             {
                                 // Convertimos el valor a int
-                                int credentialTypeIdInt = cid.GetInt32();
+                                int credentialTypeId = cid.GetInt32();
 
                                 // Solo agregamos datos si el valor es 2
-                                if (credentialTypeIdInt == 2)
+                                if (credentialTypeId == 2)
                                 {
-                                    int credentialTypeId = credentialTypeIdInt;
                                     int userId = element.GetProperty("user").GetProperty("id").GetInt32();
 
                                     // Verificamos si el campo 'card' está presente y no es null
@@ -1062,12 +1057,10 @@ namespace WorkerServiceACM_V5
         }
         private void BulkInsertData_Identities(DataTable dataTable)
         {
-            string connectionString = stringCon;
-
             // Insertar en la base de datos
             try
             {
-                using (SqlConnection conn = new SqlConnection(connectionString))
+                using (SqlConnection conn = new SqlConnection(stringCon))
                 {
                     conn.Open();
                     // The inner catch rolls back and logs, so no exception reaches the caller. The
@@ -1079,8 +1072,6 @@ namespace WorkerServiceACM_V5
                         // The truncate runs inside the transaction. A failed bulk copy rolls back
                         // to the previous rows instead of leaving the table empty.
                         SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE IDENTITIES", conn, transaction);
-                        SqlCommand GroupCommand = conn.CreateCommand();
-                        GroupCommand.Transaction = transaction;
 
                         truncateCommand.ExecuteNonQuery();
 
@@ -1118,12 +1109,10 @@ namespace WorkerServiceACM_V5
 
         private void BulkInsertData_Credentials(DataTable dataTable)
         {
-            string connectionString = stringCon;
-
             // Insertar en la base de datos
             try
             {
-                using (SqlConnection conn = new SqlConnection(connectionString))
+                using (SqlConnection conn = new SqlConnection(stringCon))
                 {
                     conn.Open();
                     SqlTransaction transaction = conn.BeginTransaction();
@@ -1131,8 +1120,6 @@ namespace WorkerServiceACM_V5
                     {
 
                     SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE CREDENTIALS", conn, transaction);
-                    SqlCommand GroupCommand = conn.CreateCommand();
-                    GroupCommand.Transaction = transaction;
                     // As with IDENTITIES, the truncate and the bulk copy share one transaction, so
                     // CREDENTIALS is either fully replaced or left unchanged. Columns are mapped
                     // by position, so every caller's DataTable must list its columns in the
@@ -1176,12 +1163,10 @@ namespace WorkerServiceACM_V5
         }
         private void BulkInsertData_GruposUsers(DataTable dataTable)
         {
-            string connectionString = stringCon;
-
             // Insertar en la base de datos
             try
             {
-                using (SqlConnection conn = new SqlConnection(connectionString))
+                using (SqlConnection conn = new SqlConnection(stringCon))
                 {
                     conn.Open();
                     SqlTransaction transaction = conn.BeginTransaction();
@@ -1189,8 +1174,6 @@ namespace WorkerServiceACM_V5
                     {
 
                         SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE GRUPOSUSERS", conn, transaction);
-                        SqlCommand GroupCommand = conn.CreateCommand();
-                        GroupCommand.Transaction = transaction;
                         // GRUPOSUSERS is emptied and refilled in one transaction. The caller's
                         // UserID, GroupID, GroupName order must match the table's columns.
                         truncateCommand.ExecuteNonQuery();
@@ -1233,12 +1216,10 @@ namespace WorkerServiceACM_V5
         }
         private void BulkInsertData_Groups(DataTable dataTable)
         {
-            string connectionString = stringCon;
-
             // Insertar en la base de datos
             try
             {
-                using (SqlConnection conn = new SqlConnection(connectionString))
+                using (SqlConnection conn = new SqlConnection(stringCon))
                 {
                     conn.Open();
                     SqlTransaction transaction = conn.BeginTransaction();
@@ -1246,8 +1227,6 @@ namespace WorkerServiceACM_V5
                     {
 
                     SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE GROUPS", conn, transaction);
-                    SqlCommand GroupCommand = conn.CreateCommand();
-                    GroupCommand.Transaction = transaction;
                     // GROUPS is emptied and refilled in one transaction. GroupID then GroupName
                     // must match the table's column order.
                     truncateCommand.ExecuteNonQuery();
@@ -1281,12 +1260,10 @@ namespace WorkerServiceACM_V5
 
         private void BulkInsertData_Identities_Group(DataTable dataTable)
         {
-            string connectionString = stringCon;
-
             // Insertar en la base de datos
             try
             {
-                using (SqlConnection conn = new SqlConnection(connectionString))
+                using (SqlConnection conn = new SqlConnection(stringCon))
                 {
                     conn.Open();
                     SqlTransaction transaction = conn.BeginTransaction();
@@ -1294,8 +1271,6 @@ namespace WorkerServiceACM_V5
                     {
 
                     SqlCommand truncateCommand = new SqlCommand("TRUNCATE TABLE Identities_Groups", conn, transaction);
-                    SqlCommand GroupCommand = conn.CreateCommand();
-                    GroupCommand.Transaction = transaction;
                     // Same replace-in-one-transaction pattern, for Identities_Groups.
                     truncateCommand.ExecuteNonQuery();
 
@@ -1329,12 +1304,10 @@ namespace WorkerServiceACM_V5
 
         private void SyncUsers()
         {
-            string connectionString = stringCon;
-
             // Insertar en la base de datos
             try
             {
-                using (SqlConnection conn = new SqlConnection(connectionString))
+                using (SqlConnection conn = new SqlConnection(stringCon))
                 {
                     conn.Open();
                     SqlTransaction transaction = conn.BeginTransaction();
@@ -1389,9 +1362,7 @@ namespace WorkerServiceACM_V5
             }
 
             // Extrae el valor entre 'clave=' y ',', eliminando espacios en blanco adicionales
-            string cnValue = dn.Substring(startIndex + key.Length + 1, endIndex - (startIndex + key.Length + 1)).Trim();
-
-            return cnValue;
+            return dn.Substring(startIndex + key.Length + 1, endIndex - (startIndex + key.Length + 1)).Trim();
         }
 
 
@@ -1555,14 +1526,11 @@ namespace WorkerServiceACM_V5
         /// </summary>
         public static string ConvertToString(DateTime dateTime)
         {
-
-            string result = dateTime.ToString("yyyyMMddHHmmss") + "Z";
-            return result;
+            return dateTime.ToString("yyyyMMddHHmmss") + "Z";
         }
 
         public DateTime GetMaxModifyTimestamp()
         {
-            string connectionString = stringCon;
             DateTime baseDate = new DateTime(2000, 1, 1);
             DateTime maxDate = baseDate;
             // ISNULL supplies the base date when the table has no rows. The C# default covers a
@@ -1571,7 +1539,7 @@ namespace WorkerServiceACM_V5
 
             try
             {
-                using (SqlConnection conn = new SqlConnection(connectionString))
+                using (SqlConnection conn = new SqlConnection(stringCon))
                 {
                     conn.Open();
                     using (SqlCommand cmd = new SqlCommand(query, conn))
@@ -1600,10 +1568,8 @@ namespace WorkerServiceACM_V5
             // the two be compared without a special case.
             if (dataTable.Rows.Count == 0)
             {
-                DateTime baseDate = new DateTime(2000, 1, 1);
-                DateTime maxDate = baseDate;
                 // The base date matches the literal used in GetMaxModifyTimestamp.
-                return maxDate; // Retornar 2000-01-01 si el DataTable está vacío
+                return new DateTime(2000, 1, 1); // Retornar 2000-01-01 si el DataTable está vacío
             }
 
             // Obtener la fecha máxima de la columna 'modifyTimestamp'

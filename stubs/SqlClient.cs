@@ -28,8 +28,6 @@ namespace Microsoft.Data.SqlClient
 
         public SqlTransaction BeginTransaction() => new SqlTransaction(Connection.BeginTransaction());
 
-        public SqlCommand CreateCommand() => new SqlCommand("", this);
-
         public void Dispose() => Connection.Dispose();
     }
 
@@ -58,11 +56,6 @@ namespace Microsoft.Data.SqlClient
                 commandText = "CALL " + commandText.Substring(5).Trim() + "()";
             }
             _command = new NpgsqlCommand(commandText, connection.Connection, transaction?.Transaction);
-        }
-
-        public SqlTransaction? Transaction
-        {
-            set => _command.Transaction = value?.Transaction;
         }
 
         public int ExecuteNonQuery() => _command.ExecuteNonQuery();
