@@ -43,12 +43,12 @@ namespace WinFormsService2
             loadKeysButton = new Button();
             uploadLicenseButton = new Button();
             label1 = new Label();
-            label2 = new Label();
-            label3 = new Label();
-            label4 = new Label();
+            signedLicenseLabel = new Label();
+            licenseLabel = new Label();
+            deviceIdLabel = new Label();
             btnCopyDeviceId = new Button();
-            label5 = new Label();
-            button1 = new Button();
+            publicKeyLabel = new Label();
+            saveAndCloseButton = new Button();
             SuspendLayout();
             // 
             // publicKeyTextBox
@@ -126,32 +126,32 @@ namespace WinFormsService2
             label1.TabIndex = 9;
             label1.Text = "label1";
             // 
-            // label2
+            // signedLicenseLabel
             // 
-            label2.AutoSize = true;
-            label2.Location = new System.Drawing.Point(12, 14);
-            label2.Name = "label2";
-            label2.Size = new System.Drawing.Size(88, 15);
-            label2.TabIndex = 10;
-            label2.Text = "Signed License:";
+            signedLicenseLabel.AutoSize = true;
+            signedLicenseLabel.Location = new System.Drawing.Point(12, 14);
+            signedLicenseLabel.Name = "signedLicenseLabel";
+            signedLicenseLabel.Size = new System.Drawing.Size(88, 15);
+            signedLicenseLabel.TabIndex = 10;
+            signedLicenseLabel.Text = "Signed License:";
             // 
-            // label3
+            // licenseLabel
             // 
-            label3.AutoSize = true;
-            label3.Location = new System.Drawing.Point(12, 132);
-            label3.Name = "label3";
-            label3.Size = new System.Drawing.Size(49, 15);
-            label3.TabIndex = 11;
-            label3.Text = "License:";
+            licenseLabel.AutoSize = true;
+            licenseLabel.Location = new System.Drawing.Point(12, 132);
+            licenseLabel.Name = "licenseLabel";
+            licenseLabel.Size = new System.Drawing.Size(49, 15);
+            licenseLabel.TabIndex = 11;
+            licenseLabel.Text = "License:";
             // 
-            // label4
+            // deviceIdLabel
             // 
-            label4.AutoSize = true;
-            label4.Location = new System.Drawing.Point(12, 181);
-            label4.Name = "label4";
-            label4.Size = new System.Drawing.Size(87, 15);
-            label4.TabIndex = 12;
-            label4.Text = "Windows Guid:";
+            deviceIdLabel.AutoSize = true;
+            deviceIdLabel.Location = new System.Drawing.Point(12, 181);
+            deviceIdLabel.Name = "deviceIdLabel";
+            deviceIdLabel.Size = new System.Drawing.Size(87, 15);
+            deviceIdLabel.TabIndex = 12;
+            deviceIdLabel.Text = "Windows Guid:";
             // 
             // btnCopyDeviceId
             // 
@@ -163,25 +163,25 @@ namespace WinFormsService2
             btnCopyDeviceId.UseVisualStyleBackColor = true;
             btnCopyDeviceId.Click += btnCopyDeviceId_Click;
             // 
-            // label5
+            // publicKeyLabel
             // 
-            label5.AutoSize = true;
-            label5.Location = new System.Drawing.Point(12, 231);
-            label5.Name = "label5";
-            label5.Size = new System.Drawing.Size(65, 15);
-            label5.TabIndex = 14;
-            label5.Text = "Public Key:";
-            label5.Visible = false;
+            publicKeyLabel.AutoSize = true;
+            publicKeyLabel.Location = new System.Drawing.Point(12, 231);
+            publicKeyLabel.Name = "publicKeyLabel";
+            publicKeyLabel.Size = new System.Drawing.Size(65, 15);
+            publicKeyLabel.TabIndex = 14;
+            publicKeyLabel.Text = "Public Key:";
+            publicKeyLabel.Visible = false;
             // 
-            // button1
+            // saveAndCloseButton
             // 
-            button1.Location = new System.Drawing.Point(466, 321);
-            button1.Name = "button1";
-            button1.Size = new System.Drawing.Size(107, 23);
-            button1.TabIndex = 15;
-            button1.Text = "Save and Close";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += button1_Click;
+            saveAndCloseButton.Location = new System.Drawing.Point(466, 321);
+            saveAndCloseButton.Name = "saveAndCloseButton";
+            saveAndCloseButton.Size = new System.Drawing.Size(107, 23);
+            saveAndCloseButton.TabIndex = 15;
+            saveAndCloseButton.Text = "Save and Close";
+            saveAndCloseButton.UseVisualStyleBackColor = true;
+            saveAndCloseButton.Click += button1_Click;
             // 
             // License
             // 
@@ -189,12 +189,12 @@ namespace WinFormsService2
             AutoScaleMode = AutoScaleMode.Font;
             BackColor = System.Drawing.SystemColors.ButtonHighlight;
             ClientSize = new System.Drawing.Size(584, 378);
-            Controls.Add(button1);
-            Controls.Add(label5);
+            Controls.Add(saveAndCloseButton);
+            Controls.Add(publicKeyLabel);
             Controls.Add(btnCopyDeviceId);
-            Controls.Add(label4);
-            Controls.Add(label3);
-            Controls.Add(label2);
+            Controls.Add(deviceIdLabel);
+            Controls.Add(licenseLabel);
+            Controls.Add(signedLicenseLabel);
             Controls.Add(label1);
             Controls.Add(uploadLicenseButton);
             Controls.Add(loadKeysButton);
@@ -221,12 +221,12 @@ namespace WinFormsService2
         private Button loadKeysButton;
         private Button uploadLicenseButton;
         private Label label1;
-        private Label label2;
-        private Label label3;
-        private Label label4;
+        private Label signedLicenseLabel;
+        private Label licenseLabel;
+        private Label deviceIdLabel;
         private Button btnCopyDeviceId;
-        private Label label5;
-        private Button button1;
+        private Label publicKeyLabel;
+        private Button saveAndCloseButton;
 
         private void License_Load(object sender, EventArgs e)
         {
@@ -331,7 +331,7 @@ namespace WinFormsService2
                     SaveConfig();
 
 
-                    label5.Text = "Public Key:";
+                    publicKeyLabel.Text = "Public Key:";
                     publicKeyTextBox.ReadOnly = true;
                     loadKeysButton.Text = "Change Public Key";
                     isEditingPublicKey = false;
@@ -351,7 +351,7 @@ namespace WinFormsService2
             {
                 publicKeyTextBox.ReadOnly = false;
                 publicKeyTextBox.Visible = true;
-                label5.Text = "Public Key:";
+                publicKeyLabel.Text = "Public Key:";
                 if (_config.ContainsKey("PublicKey"))
                 {
                     publicKeyTextBox.Text = _config["PublicKey"].ToString();

@@ -189,7 +189,7 @@ namespace WinFormsService2.Tests
         public void SaveAndCloseWritesTheSettingsAndCloses()
         {
             License license = OpenLicense("{\"Org_Num\":\"1001\"}", new List<string>());
-            Assert.Equal(new[] { "Configuration saved." }, Answering(Find<Button>(license, "button1").PerformClick));
+            Assert.Equal(new[] { "Configuration saved." }, Answering(Find<Button>(license, "saveAndCloseButton").PerformClick));
             Assert.Equal("{\n  \"Org_Num\": \"1001\"\n}", File.ReadAllText(Settings).Replace("\r\n", "\n"));
             Assert.True(license.IsDisposed);
         }
