@@ -181,7 +181,7 @@ namespace WinFormsService2
             saveAndCloseButton.TabIndex = 15;
             saveAndCloseButton.Text = "Save and Close";
             saveAndCloseButton.UseVisualStyleBackColor = true;
-            saveAndCloseButton.Click += button1_Click;
+            saveAndCloseButton.Click += saveAndCloseButton_Click;
             // 
             // License
             // 
@@ -482,7 +482,7 @@ namespace WinFormsService2
             MessageBox.Show("Device ID copied to clipboard.");
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void saveAndCloseButton_Click(object sender, EventArgs e)
         {
             SaveConfig();
             Close();
